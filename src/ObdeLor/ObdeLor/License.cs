@@ -20,16 +20,24 @@ namespace ObdeLor
     [AllowChangingInputArguments]
 	public class LicenseOrSlowAttribute : OnMethodBoundaryAspect
 	{
-		public override void OnEntry(MethodExecutionArgs arg)
+		internal static bool Licensed(MethodBase method)
 		{
-			if (License.BoolRF.brainFuck.TryGetValue(arg.Method, out var value))
+			if (License.BoolRF.brainFuck.TryGetValue(method, out var value))
 			{
 				var item = value!.func!();
-				License.BoolRF.brainFuck[arg.Method] = item.Item2;
+				License.BoolRF.brainFuck[method] = item.Item2;
 				if (item.Item1)
 				{
-					return;
+					return true;
 				}
+			}
+			return false;
+		}
+		public override void OnEntry(MethodExecutionArgs arg)
+		{
+			if (Licensed(arg.Method))
+			{
+				return;
 			}
 			SlowAttribute customAttribute = arg.Method.GetCustomAttribute<SlowAttribute>() ?? new SlowAttribute();
 			if (X.watch.ElapsedMsFromStart > customAttribute.timeout)
@@ -45,6 +53,22 @@ namespace ObdeLor
 			}
 		}
 	}
+	public class LicenseOrBlockAttribute : OnMethodBoundaryAspect
+	{
+		public override void OnEntry(MethodExecutionArgs arg)
+		{
+			if (LicenseOrSlowAttribute.Licensed(arg.Method))
+			{
+				return;
+			}
+			LicenseDetailAttribute customAttribute = arg.Method.GetCustomAttribute<LicenseDetailAttribute>() ?? new LicenseDetailAttribute();
+			if (X.watch.ElapsedMsFromStart > customAttribute.trialMinutes * 60000L)
+			{
+				License.OnMessage!("The trial of " + License.GetSignature(arg.Method) + " is over, please get a license!");
+				throw new Exception("No license for " + License.GetSignature(arg.Method) + ", the call is blocked!");
+			}
+		}
+	}
 	public class SlowAttribute : Attribute
 	{
 		public int timeout = 3600000;
@@ -56,6 +80,11 @@ namespace ObdeLor
 	{
 		public int powerLevel;
 		public int trialMinutes = 60;
+	}
+	[AttributeUsage(AttributeTargets.Class)]
+	public class Feature : Attribute
+	{
+		public string name;
 	}
 	public class License
 	{
