@@ -64,8 +64,9 @@ namespace ObdeLor
 			LicenseDetailAttribute customAttribute = arg.Method.GetCustomAttribute<LicenseDetailAttribute>() ?? new LicenseDetailAttribute();
 			if (X.watch.ElapsedMsFromStart > customAttribute.trialMinutes * 60000L)
 			{
-				License.OnMessage!("The trial of " + License.GetSignature(arg.Method) + " is over, please get a license!");
-				throw new Exception("No license for " + License.GetSignature(arg.Method) + ", the call is blocked!");
+				string signature = License.GetSignature(arg.Method);
+				License.OnMessage!("The trial of " + signature + " is over, please get a license!");
+				throw new Exception("No license for " + signature + ", the call is blocked!");
 			}
 		}
 	}
