@@ -166,7 +166,7 @@ namespace ObdeLor
 			public static string GetSystemDrivePhysicalSerial()
 			{
 				string pathRoot = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
-				int diskNumberFromVolume = GetDiskNumberFromVolume("\\\\.\\" + pathRoot.TrimEnd(new char[1] { '\\' }));
+				int diskNumberFromVolume = GetDiskNumberFromVolume("\\\\.\\" + pathRoot.TrimEnd('\\'));
 				if (diskNumberFromVolume < 0)
 				{
 					throw new IOException("Failed to map system volume to a physical drive.");
@@ -176,76 +176,75 @@ namespace ObdeLor
 
 			private static int GetDiskNumberFromVolume(string volumePath)
 			{
-				nint num = CreateFile(volumePath, 2147483648u, 3u, nint.Zero, 3u, 128u, nint.Zero);
-				if (num == nint.Zero || num.ToInt64() == -1)
+				nint handle = CreateFile(volumePath, GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, nint.Zero, OPEN_EXISTING, FILE_ATTRIBUTE_NORMAL, nint.Zero);
+				if (handle == nint.Zero || handle.ToInt64() == -1)
 				{
 					throw new Win32Exception(Marshal.GetLastWin32Error(), "CreateFile on " + volumePath + " failed.");
 				}
 				try
 				{
-					int num2 = Marshal.SizeOf<VOLUME_DISK_EXTENTS>() + 16 * Marshal.SizeOf<DISK_EXTENT>();
-					nint num3 = Marshal.AllocHGlobal(num2);
+					int size = Marshal.SizeOf<VOLUME_DISK_EXTENTS>() + 16 * Marshal.SizeOf<DISK_EXTENT>();
+					nint buffer = Marshal.AllocHGlobal(size);
 					try
 					{
-						if (!DeviceIoControl(num, 5636096u, nint.Zero, 0, num3, num2, out var _, nint.Zero))
+						if (!DeviceIoControl(handle, IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS, nint.Zero, 0, buffer, size, out var _, nint.Zero))
 						{
 							throw new Win32Exception(Marshal.GetLastWin32Error(), "IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS failed.");
 						}
-						int num4 = Marshal.ReadInt32(num3, 0);
-						if (num4 <= 0)
+						int extentCount = Marshal.ReadInt32(buffer, 0);
+						if (extentCount <= 0)
 						{
 							return -1;
 						}
-						nint num5 = num3 + 4;
-						return Marshal.ReadInt32(num5, 0);
+						return Marshal.ReadInt32(buffer + 4, 0);
 					}
 					finally
 					{
-						Marshal.FreeHGlobal(num3);
+						Marshal.FreeHGlobal(buffer);
 					}
 				}
 				finally
 				{
-					CloseHandle(num);
+					CloseHandle(handle);
 				}
 			}
 
 			private static string GetPhysicalDriveSerial(int driveIndex)
 			{
-				string text = $"\\\\.\\PhysicalDrive{driveIndex}";
-				nint num = CreateFile(text, 2147483648u, 3u, nint.Zero, 3u, 128u, nint.Zero);
-				if (num == nint.Zero || num.ToInt64() == -1)
+				string drivePath = $"\\\\.\\PhysicalDrive{driveIndex}";
+				nint handle = CreateFile(drivePath, GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, nint.Zero, OPEN_EXISTING, FILE_ATTRIBUTE_NORMAL, nint.Zero);
+				if (handle == nint.Zero || handle.ToInt64() == -1)
 				{
-					throw new Win32Exception(Marshal.GetLastWin32Error(), "CreateFile on " + text + " failed.");
+					throw new Win32Exception(Marshal.GetLastWin32Error(), "CreateFile on " + drivePath + " failed.");
 				}
 				try
 				{
-					STORAGE_PROPERTY_QUERY lpInBuffer = new STORAGE_PROPERTY_QUERY
+					STORAGE_PROPERTY_QUERY query = new STORAGE_PROPERTY_QUERY
 					{
-						PropertyId = 0,
-						QueryType = 0,
+						PropertyId = StorageDeviceProperty,
+						QueryType = PropertyStandardQuery,
 						AdditionalParameters = 0
 					};
-					byte[] array = new byte[4096];
-					if (!DeviceIoControl(num, 2954240u, ref lpInBuffer, Marshal.SizeOf<STORAGE_PROPERTY_QUERY>(), array, array.Length, out var lpBytesReturned, nint.Zero))
+					byte[] buffer = new byte[4096];
+					if (!DeviceIoControl(handle, IOCTL_STORAGE_QUERY_PROPERTY, ref query, Marshal.SizeOf<STORAGE_PROPERTY_QUERY>(), buffer, buffer.Length, out var bytesReturned, nint.Zero))
 					{
 						throw new Win32Exception(Marshal.GetLastWin32Error(), "IOCTL_STORAGE_QUERY_PROPERTY failed.");
 					}
-					if (lpBytesReturned < 36)
+					if (bytesReturned < 36)
 					{
 						throw new IOException("Descriptor too small.");
 					}
-					int offset = BitConverter.ToInt32(array, 24);
-					string text2 = ExtractNullTerminatedString(array, offset);
-					if (!string.IsNullOrWhiteSpace(text2))
+					int offset = BitConverter.ToInt32(buffer, 24);
+					string serial = ExtractNullTerminatedString(buffer, offset);
+					if (!string.IsNullOrWhiteSpace(serial))
 					{
-						return text2.Trim();
+						return serial.Trim();
 					}
 					return "Unknown";
 				}
 				finally
 				{
-					CloseHandle(num);
+					CloseHandle(handle);
 				}
 			}
 
