@@ -587,67 +587,66 @@ namespace ObdeLor
 			{
 				string[] directories = Directory.GetDirectories("/sys/class/net");
 				List<(string path, string name, int score)> candidates = new List<(string, string, int)>();
-				string[] array = directories;
-				foreach (string fullPath in array)
+				foreach (string fullPath in directories)
 				{
 					string fileName = Path.GetFileName(fullPath);
 					if (fileName == "lo" || fileName.StartsWith("veth") || fileName.StartsWith("docker") || fileName.StartsWith("br-") || fileName.StartsWith("virbr") || fileName.StartsWith("tun") || fileName.StartsWith("tap") || fileName.StartsWith("vmnet") || fileName.StartsWith("vboxnet"))
 					{
 						continue;
 					}
-					string text = Path.Combine(fullPath, "address");
-					if (!File.Exists(text))
+					string addressPath = Path.Combine(fullPath, "address");
+					if (!File.Exists(addressPath))
 					{
 						continue;
 					}
-					string text2 = File.ReadAllText(text).Trim();
-					if (string.IsNullOrEmpty(text2) || text2 == "00:00:00:00:00:00" || text2.Length < 17)
+					string address = File.ReadAllText(addressPath).Trim();
+					if (string.IsNullOrEmpty(address) || address == "00:00:00:00:00:00" || address.Length < 17)
 					{
 						continue;
 					}
-					string text3 = Path.Combine(fullPath, "device");
-					if (!Directory.Exists(text3))
+					string devicePath = Path.Combine(fullPath, "device");
+					if (!Directory.Exists(devicePath))
 					{
 						continue;
 					}
-					string text4 = ResolveRealPath(text3);
-					if (text4.Contains("/usb"))
+					string realDevicePath = ResolveRealPath(devicePath);
+					if (realDevicePath.Contains("/usb"))
 					{
 						continue;
 					}
-					int num = 0;
-					if (text4.Contains("/pci"))
+					int score = 0;
+					if (realDevicePath.Contains("/pci"))
 					{
-						num += 100;
+						score += 100;
 					}
 					if (fileName.StartsWith("eth"))
 					{
-						num += 50;
+						score += 50;
 					}
 					if (fileName.StartsWith("eno"))
 					{
-						num += 80;
+						score += 80;
 					}
 					else if (fileName.StartsWith("enp"))
 					{
-						num += 70;
+						score += 70;
 					}
 					if (fileName.StartsWith("wl") || fileName.StartsWith("wlan"))
 					{
-						num -= 50;
+						score -= 50;
 					}
-					candidates.Add((fullPath, fileName, num));
+					candidates.Add((fullPath, fileName, score));
 				}
-				var tuple = (from c in candidates
+				var best = (from c in candidates
 					orderby c.score descending, c.name
 					select c).FirstOrDefault();
-				if (tuple.path == null && tuple.name == null && tuple.score == 0)
+				if (best.path == null && best.name == null && best.score == 0)
 				{
 					return null;
 				}
-				string text5 = File.ReadAllText(Path.Combine(tuple.path, "address")).Trim();
-				Console.WriteLine("Selected onboard NIC: " + tuple.name + " (MAC: " + text5 + ")");
-				return text5;
+				string mac = File.ReadAllText(Path.Combine(best.path, "address")).Trim();
+				Console.WriteLine("Selected onboard NIC: " + best.name + " (MAC: " + mac + ")");
+				return mac;
 			}
 			catch (Exception ex)
 			{
