@@ -380,7 +380,7 @@ namespace ObdeLor
 				string hardwareSerial = GetHardwareSerial();
 				if (hardwareSerial == null)
 				{
-					return "1234567890ABCDEF";
+					return BAD_SERIAL;
 				}
 				string item = string.Join("", (from p in SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(hardwareSerial))
 					select $"{p:X2}").Take(8));
@@ -388,7 +388,7 @@ namespace ObdeLor
 				{
 					return item;
 				}
-				return "1234567890ABCDEF";
+				return BAD_SERIAL;
 			});
 		}
 
